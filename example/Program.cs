@@ -5,7 +5,7 @@ namespace welveLio.Net.Example
 {
     static class Program
     {
-        // Opens Recorder from its installed path, prints each event and runs each argument as a command.
+        // Runs each argument as a command on Recorder, printing events and responses.
         static int Main(string[] args)
         {
             try

@@ -7,8 +7,8 @@ using Xunit;
 
 namespace welveLio.Net.Tests
 {
-    // One class, so that the tests, which set the process's environment, run one at a time.
-    public class ConnectionTests
+    // One class, so that the tests, which set the environment, run one at a time.
+    public class ConnectionTests : IDisposable
     {
         static readonly string AppPath = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../stubs/app"));
         readonly string socketFolder = Directory.CreateTempSubdirectory().FullName;
@@ -28,6 +28,12 @@ namespace welveLio.Net.Tests
             setenv("TMPDIR", socketFolder, 1);
             setenv("WELVELIO_RECORDER", AppPath, 1);
             setenv("WELVELIO_MOCAPSTUDIO", AppPath, 1);
+        }
+
+
+        public void Dispose()
+        {
+            Directory.Delete(socketFolder, true);
         }
 
 
