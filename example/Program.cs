@@ -5,7 +5,6 @@ namespace welveLio.Net.Example
 {
     static class Program
     {
-        // Runs each argument as a command on Recorder, printing events and responses.
         static int Main(string[] args)
         {
             try

@@ -62,6 +62,7 @@ namespace welveLio.Net.Tests
                 Assert.True(File.Exists(Path.Combine(socketFolder, $"welveLio-{program}.sock")));
                 Assert.Equal("{\"success\": true, \"command\": \"start-recording\"}", started.ExecuteCommand("{\n  \"command\": \"start-recording\"\n}"));
                 Assert.Equal("{\"success\": false, \"error\": \"invalid command\"}", joined.ExecuteCommand("stop"));
+                Assert.Equal(AutomationError.InvalidParameter, Assert.Throws<AutomationException>(() => joined.ExecuteCommand(null)).Error);
             }
         }
 

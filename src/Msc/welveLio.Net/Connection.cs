@@ -77,6 +77,8 @@ namespace welveLio.Net
         {
             if (!isDisposed)
             {
+                isDisposed = true;
+
                 if (connectionHandle != IntPtr.Zero && (IntPtr)connectionHandle != INVALID_HANDLE)
                 {
                     int result = NativeApi.zalleLix_Disconnect(connectionHandle);
@@ -84,8 +86,6 @@ namespace welveLio.Net
                     if (disposing)
                         CheckResult(result);
                 }
-
-                isDisposed = true;
 
                 if (disposing)
                 {
@@ -102,7 +102,7 @@ namespace welveLio.Net
                 throw new ObjectDisposedException(typeof(Connection).FullName);
 
             IntPtr ptr;
-            NativeApi.zalleLix_ExecuteCommand(connectionHandle, jsonCommand, out ptr);
+            CheckResult(NativeApi.zalleLix_ExecuteCommand(connectionHandle, jsonCommand, out ptr));
             return ConvertOutString(ptr);
         }
 
