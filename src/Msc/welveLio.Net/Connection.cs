@@ -79,7 +79,7 @@ namespace welveLio.Net
             {
                 isDisposed = true;
 
-                if (connectionHandle != IntPtr.Zero && (IntPtr)connectionHandle != INVALID_HANDLE)
+                if (connectionHandle != IntPtr.Zero && connectionHandle != INVALID_HANDLE)
                 {
                     int result = NativeApi.zalleLix_Disconnect(connectionHandle);
 
