@@ -118,13 +118,10 @@ namespace welveLio.Net
                 return;
             }
 
-            EventHandler<AutomationEventArgs> EventArrived = this.EventArrived;
+            EventHandler<AutomationEventArgs> handler = EventArrived;
 
-            if (EventArrived != null)
-            {
-                string jsonEventStr = ConvertOutString(jsonEvent);
-                EventArrived(this, new AutomationEventArgs(jsonEventStr));
-            }
+            if (handler != null)
+                handler(this, new AutomationEventArgs(ConvertOutString(jsonEvent)));
         }
 
 
